@@ -6,7 +6,6 @@ using Cysharp.Threading.Tasks;
 using IZ.Core.Contexts;
 using IZ.Core.Data.Attributes;
 using IZ.Core.Utils;
-using IZ.Zenject.Unity;
 using Lib.Behaviours;
 using Pages.Play.InfiniteScroll;
 using Tuneality.Core.Engraving;
