@@ -40,10 +40,10 @@ namespace Pages.Play
         AppFlow _appFlow = default!;
         LoadingHandle? _loadingHandle;
         /// <summary>
-        /// Stays true while a training session is set, even after a quit request, so the Train loop
-        /// ends only once the session is cleared or nothing is left to grade.
+        /// True while a grader or training session is set, until a quit is requested; the Train loop
+        /// ends once it turns false.
         /// </summary>
-        public bool IsPlaying => (!_requestQuit && _grader != null) || _trainingSession != null;
+        public bool IsPlaying => !_requestQuit && (_grader != null || _trainingSession != null);
         public TrainingSession? CurrentSession => _trainingSession;
         public IPlayableTrainer? CurrentTrainer { get; private set; }
         EngravingVisualization SelectedVisualizationType => EngravingVisualization.InfiniteScroll;
