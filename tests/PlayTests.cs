@@ -55,7 +55,7 @@ public class PlayTests : IPlayBehaviourDelegate {
     [Fact]
     public void GradeView_ScrollsOneBeatANote() {
         var page = Page("60 62 64");
-        Run(() => page.PlayScore(this, TwoParts with { Parts = TwoParts.Parts[..1] }));
+        Run(() => page.PlayScore(this, TwoParts));
         Assert.Equal(new Vector2(3 * 40, 0), _viz.Position);
     }
 
