@@ -168,7 +168,7 @@ namespace Pages.Play
         /// <summary>
         /// Shared entry for all play requests: it loads the training state for the instrument,
         /// builds the session through the given callback and then trains. The delegate is notified
-        /// of the end on every failure path except a missing training state.
+        /// of the end on every failure path.
         /// </summary>
         async UniTask<bool> PlayScorePart(IPlayBehaviourDelegate? delly, Func<UserTrainingState, UniTask<TrainingSession?>> train, InstrumentType instrumentType) {
             TrainingSession? session = null;
@@ -178,8 +178,7 @@ namespace Pages.Play
                 LoadingScreen.SetLoadingText("Next...");
                 var state = await Me.PlaySessions.GetInstrumentTrainingState(instrumentType);
                 if (state == null) {
-                    // Returns without calling SetPlayEnded, so the object stays active and the
-                    // delegate is not notified.
+                    SetPlayEnded(delly);
                     return false; // cannot play; cannot proceed
                 }
                 session = await train.Invoke(state);

@@ -111,7 +111,7 @@ public class PlayTests : IPlayBehaviourDelegate {
         Assert.Equal("finished;finished;finished;finished;", _said);
         Me.CurrentUser = null;
         Assert.False(Run(() => page.PlayScore(this, TwoParts)));
-        Assert.Equal("finished;finished;finished;finished;", _said);
+        Assert.Equal("finished;finished;finished;finished;finished;", _said);
     }
 
     [Fact]
