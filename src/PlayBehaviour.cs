@@ -288,7 +288,7 @@ namespace Pages.Play
                     // recorded as soon as the learner starts a part.
                     snap = await CurrentTrainer.UserState.BeginScore(CurrentTrainer.ScorePart, CurrentTrainer.GradeOpts);
 
-                    _grader = new Grader(Context, CurrentTrainer, new MidiDeviceRecording(Context, inst!),
+                    _grader = new Grader(Context, CurrentTrainer, new MidiDeviceRecording(Context, inst),
                         Visualization, snap);
 
                     LoadingScreen.Hide();
